@@ -29,7 +29,7 @@ namespace ApplePro.Updater.Tests
             File.Copy(Path.Combine(Repo, "src", "bin", "Debug", "net48", "AppleUpdater.exe"), Path.Combine(AppDir, "AppleUpdater.exe"));
         }
 
-        public string Log => File.Exists(Path.Combine(AppDir, "updater.log")) ? File.ReadAllText(Path.Combine(AppDir, "updater.log")) : "";
+        public string Log => File.Exists(AppPath("updater.log")) ? File.ReadAllText(AppPath("updater.log")) : "";
 
         public string AppPath(string relative) => Path.Combine(AppDir, relative);
 
@@ -60,7 +60,6 @@ namespace ApplePro.Updater.Tests
             psi.Environment.Remove("APPLE_SERVER_URL");
             if (serverUrl != null) psi.Environment["APPLE_SERVER_URL"] = serverUrl;
             proc = Process.Start(psi);
-            proc.OutputDataReceived += (s, e) => { };
             proc.BeginOutputReadLine();
         }
 
@@ -72,8 +71,6 @@ namespace ApplePro.Updater.Tests
         }
 
         public bool WaitForExit(int ms = 30000) => proc.WaitForExit(ms);
-
-        public bool Running => !proc.HasExited;
 
         public void Dispose()
         {
