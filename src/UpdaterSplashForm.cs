@@ -324,8 +324,7 @@ namespace ApplePro.Updater
             {
                 SetStep(75, "Applying local update...", "Extracting update.zip payload...");
                 Program.Log("Found local update.zip payload. Applying overwrite...");
-                ApplyZipUpdate(zipPath, appDir);
-                Program.Log("Update applied cleanly.");
+                if (ApplyZipUpdate(zipPath, appDir)) Program.Log("Update applied cleanly.");
             }
             else
             {
@@ -484,8 +483,9 @@ namespace ApplePro.Updater
             return size;
         }
 
-        private static void ApplyZipUpdate(string zipPath, string targetDir)
+        private static bool ApplyZipUpdate(string zipPath, string targetDir)
         {
+            bool complete = true;
             try
             {
                 using (ZipArchive archive = ZipFile.OpenRead(zipPath))
@@ -596,15 +596,19 @@ namespace ApplePro.Updater
                         catch (Exception ex)
                         {
                             Program.Log("[SKIP] " + entry.Name + " (" + ex.Message + ")");
+                            complete = false;
                         }
                     }
                 }
-                try { File.Delete(zipPath); } catch { }
+                if (complete) { try { File.Delete(zipPath); } catch { } }
             }
             catch (Exception ex)
             {
                 Program.Log("[ERROR] ZIP extraction failed: " + ex.Message);
+                try { File.Delete(zipPath); } catch { }
+                complete = false;
             }
+            return complete;
         }
 
         private void CheckRemoteUpdate(string serverUrl, string currentVersion, string appDir)
@@ -645,8 +649,7 @@ namespace ApplePro.Updater
                         if (File.Exists(savePath))
                         {
                             SetStep(75, "Applying update package...", "Installing version " + remoteVer + "...");
-                            ApplyZipUpdate(savePath, appDir);
-                            Program.Log("Remote update applied successfully.");
+                            if (ApplyZipUpdate(savePath, appDir)) Program.Log("Remote update applied successfully.");
                         }
                     }
                     else

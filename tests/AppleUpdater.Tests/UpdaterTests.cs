@@ -143,6 +143,18 @@ namespace ApplePro.Updater.Tests
         }
 
         [Fact]
+        public void LocalUpdate_TruncatedZipIsDeletedAndNotReportedApplied()
+        {
+            using var run = new UpdaterRun();
+            File.WriteAllBytes(run.AppPath("update.zip"), UpdaterRun.Zip(("app.asar", BigAsar))[..5000]);
+            run.Start(Offline);
+            Assert.True(run.WaitForLog(Fatal), run.Log);
+            Assert.Contains("[ERROR] ZIP extraction failed", run.Log);
+            Assert.DoesNotContain("Update applied cleanly.", run.Log);
+            Assert.False(File.Exists(run.AppPath("update.zip")));
+        }
+
+        [Fact]
         public void RemoteUpdate_NewerOrbitReleaseIsDownloadedAndApplied()
         {
             using var server = new FileServer();
