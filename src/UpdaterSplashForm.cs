@@ -190,11 +190,11 @@ namespace ApplePro.Updater
 
                 // Draw elegant shimmer bar
                 int shimmerW = 80;
-                int hxPos = shimmerOffset - shimmerW;
-                if (hxPos + shimmerW > 0 && hxPos < filled)
+                int shimmerX = shimmerOffset - shimmerW;
+                if (shimmerX + shimmerW > 0 && shimmerX < filled)
                 {
-                    int sx = Math.Max(0, hxPos);
-                    int sw = Math.Min(filled, hxPos + shimmerW) - sx;
+                    int sx = Math.Max(0, shimmerX);
+                    int sw = Math.Min(filled, shimmerX + shimmerW) - sx;
                     if (sw > 0)
                     {
                         Rectangle shRect = new Rectangle(sx, 0, sw, h);
