@@ -45,8 +45,8 @@ namespace ApplePro.Updater
             this.Text = "Apple Pro Updater";
 
             try {
-                string iconPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "icon.ico");
-                if (System.IO.File.Exists(iconPath)) {
+                string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "icon.ico");
+                if (File.Exists(iconPath)) {
                     this.Icon = new Icon(iconPath);
                 }
             } catch { }
@@ -518,7 +518,7 @@ namespace ApplePro.Updater
 
                     if (hasWrapper && !string.IsNullOrEmpty(rootWrapper))
                     {
-                        string safeWrapper = rootWrapper.Replace('\\', '/').Trim(new char[] { '/' });
+                        string safeWrapper = rootWrapper.Replace('\\', '/').Trim('/');
                         if (safeWrapper.Equals("resources", StringComparison.OrdinalIgnoreCase) ||
                             safeWrapper.Equals("locales", StringComparison.OrdinalIgnoreCase) ||
                             safeWrapper.Equals("app.asar.unpacked", StringComparison.OrdinalIgnoreCase)) {
@@ -547,7 +547,7 @@ namespace ApplePro.Updater
                             // but we run from resources/app.asar, so extract to resources/app.asar!
                             if (entryPath.Equals("app.asar", StringComparison.OrdinalIgnoreCase))
                             {
-                                entryPath = System.IO.Path.Combine("resources", "app.asar");
+                                entryPath = Path.Combine("resources", "app.asar");
                             }
 
                             string targetPath = Path.GetFullPath(Path.Combine(targetDir, entryPath));
