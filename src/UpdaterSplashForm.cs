@@ -38,7 +38,7 @@ namespace ApplePro.Updater
             this.FormBorderStyle = FormBorderStyle.None;
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Size = new Size(500, 230);
-            this.BackColor = Color.FromArgb(255, 255, 255); // Ultra Clean White
+            this.BackColor = Color.White;
             this.ForeColor = Color.FromArgb(15, 23, 42);
             this.DoubleBuffered = true;
             this.ShowInTaskbar = true;
@@ -207,9 +207,9 @@ namespace ApplePro.Updater
                             ColorBlend cb = new ColorBlend();
                             cb.Positions = new float[] { 0.0f, 0.5f, 1.0f };
                             cb.Colors = new Color[] { 
-                                Color.FromArgb(0, 255, 255, 255), 
-                                Color.FromArgb(180, 255, 255, 255), 
-                                Color.FromArgb(0, 255, 255, 255) 
+                                Color.FromArgb(0, Color.White), 
+                                Color.FromArgb(180, Color.White), 
+                                Color.FromArgb(0, Color.White) 
                             };
                             shimmer.InterpolationColors = cb;
                             g.FillRectangle(shimmer, shRect);
